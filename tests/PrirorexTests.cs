@@ -73,6 +73,7 @@ namespace Prirorex.Tests
             string folder = Path.GetDirectoryName(FolderList);
             Assert.Contains("<Assembly>" + folder + "\\Prirorex.ForDenali.dll</Assembly>", File.ReadAllText(Denali));
             Assert.Contains("<Assembly>" + folder + "\\Prirorex.ForHekaton.dll</Assembly>", File.ReadAllText(Hekaton));
+            Assert.All(new[] { Denali, Hekaton }, file => Assert.Contains("encoding=\"utf-8\"", File.ReadAllText(file)));
             Assert.Equal(new[] { "SELECT 'mine';", "SELECT 2;", "SELECT 3;" }, new[] { 1, 2, 3 }.Select(i => File.ReadAllText(Path.Combine(Scripts, i + ".sql"))));
             Assert.StartsWith("// put you script folder here", File.ReadAllText(FolderList));
 

@@ -114,10 +114,10 @@ namespace Prirorex.InstallHelper
 	                        </Addin>
                         </Extensibility>";
 
-            // {0} receives the default ANSI encoding name and {1} the folder holding this
+            // {0} receives UTF-8, the encoding the writer uses, and {1} the folder holding this
             // installer assembly. The add-in DLL is expected beside it: with the installer in
             // C:\App, the Assembly element becomes C:\App\Prirorex.ForDenali.dll.
-            xml = string.Format(xml, Encoding.Default.BodyName, Path.GetDirectoryName(GetType().Assembly.Location));
+            xml = string.Format(xml, Encoding.UTF8.BodyName, Path.GetDirectoryName(GetType().Assembly.Location));
 
             // The registration goes under the shared application data folder, so it applies to
             // every user of the 11.0 studio rather than only the installing account.
@@ -165,7 +165,7 @@ namespace Prirorex.InstallHelper
 
             // Same substitution as the 11.0 file, but pointing at Prirorex.ForHekaton.dll in the
             // installer's folder.
-            xml = string.Format(xml, Encoding.Default.BodyName, Path.GetDirectoryName(GetType().Assembly.Location));
+            xml = string.Format(xml, Encoding.UTF8.BodyName, Path.GetDirectoryName(GetType().Assembly.Location));
 
             string folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Microsoft\SQL Server Management Studio\12.0\Addins";
 
